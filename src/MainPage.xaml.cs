@@ -21,7 +21,7 @@ public partial class MainPage : ContentPage
         var settings = GameSettings.Load();
         // The first game starts in OnAppearing, so settings are not pushed into a running game
         // here.
-        _engine.ApplySettings(settings, applyToCurrentGame: false);
+        _engine.ApplySettings(settings, restartToTitle: false);
         _soundManager.Enabled = settings.SoundEnabled;
 
         _gameView = new MissileCommandGameView(_engine, _soundManager);
@@ -60,10 +60,10 @@ public partial class MainPage : ContentPage
             settings.Clamp();
             settings.Save();
             _soundManager.Enabled = settings.SoundEnabled;
-            _engine.ApplySettings(settings, applyToCurrentGame: true);
+            _engine.ApplySettings(settings, restartToTitle: true);
             // A game in progress restarts so the new settings take effect; the menu stays as it
             // is.
-            if (_engine.Phase != GamePhase.Menu)
+            if (_engine.Phase != GamePhase.Title)
                 _engine.NewGame();
         }
         catch (Exception)
@@ -84,7 +84,7 @@ public partial class MainPage : ContentPage
             {
                 _soundManager.Enabled = current.SoundEnabled;
                 // Apply to the current game only when not playing.
-                _engine.ApplySettings(current, applyToCurrentGame: _engine.Phase == GamePhase.Menu || _engine.Phase == GamePhase.GameOver);
+                _engine.ApplySettings(current, restartToTitle: _engine.Phase == GamePhase.Title || _engine.Phase == GamePhase.GameOver);
             }
         }
         catch

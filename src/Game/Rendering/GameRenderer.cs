@@ -176,17 +176,21 @@ public static partial class GameRenderer
     private static bool Vector2NearlyEqual(Vector2 a, Vector2 b) =>
         MathF.Abs(a.X - b.X) < 0.01f && MathF.Abs(a.Y - b.Y) < 0.01f;
 
+    /// <summary>
+    /// MIRVs are yellow, smart bombs magenta; plain ICBMs alternate colors with FlashPhase.
+    /// </summary>
+    private static SKColor EnemyColor(EnemyKind kind, int flashPhase) =>
+        kind == EnemyKind.Mirv
+            ? SKColors.Yellow
+            : (kind == EnemyKind.SmartBomb ? SmartBombColor : (flashPhase % 2 == 0 ? SKColors.White : IcbmColor));
+
     private static void DrawEnemies(SKCanvas canvas, MissileCommandEngine engine)
     {
         foreach (var e in engine.Enemies)
         {
             if (!e.Active) continue;
 
-            // MIRVs are yellow, smart bombs magenta; plain ICBMs alternate colors with FlashPhase.
-            var color = e.Kind == EnemyKind.Mirv
-                ? SKColors.Yellow
-                : (e.Kind == EnemyKind.SmartBomb ? SmartBombColor : (e.FlashPhase % 2 == 0 ? SKColors.White : IcbmColor));
-            FillPaint.Color = color;
+            FillPaint.Color = EnemyColor(e.Kind, e.FlashPhase);
             canvas.DrawCircle(e.Position.X, e.Position.Y, 2.5f, FillPaint);
 
             if (e.Kind == EnemyKind.SmartBomb)
