@@ -15,7 +15,7 @@ public sealed class HostFileSystem : IFileSystem
 
     public HostFileSystem()
     {
-        var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppFolder);
+        var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), AppFolder);
         AppDataDirectory = Path.Combine(root, "data");
         CacheDirectory = Path.Combine(root, "cache");
     }
