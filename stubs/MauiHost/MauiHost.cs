@@ -16,14 +16,15 @@ namespace MauiHost;
 public sealed class Host
 {
     private readonly TextWriter _out;
+    private readonly MainLoop _loop;
     private readonly HashSet<SKCanvasView> _watchedViews = new();
     private SKImage? _lastFrame;
 
     private Host(TextWriter output)
     {
         _out = output;
-        Loop = new MainLoop();
-        DispatcherProvider.SetCurrent(Loop);
+        _loop = new MainLoop();
+        DispatcherProvider.SetCurrent(_loop);
         HostFileSystem.Install();
 
         var app = MauiProgram.CreateMauiApp();
@@ -36,7 +37,6 @@ public sealed class Host
         Settle();
     }
 
-    public MainLoop Loop { get; }
     public Window Window { get; }
 
     /// <summary>The last modal page, else the window's page (a Shell's current page).</summary>
@@ -64,7 +64,7 @@ public sealed class Host
         {
             switch (words[0])
             {
-                case "wait": Loop.RunFor(TimeSpan.FromSeconds(Number(rest))); break;
+                case "wait": _loop.RunFor(TimeSpan.FromSeconds(Number(rest))); break;
                 case "size": Resize(rest); break;
                 case "move": Pointer(rest, click: false); break;
                 case "click": Pointer(rest, click: true); break;
@@ -166,7 +166,7 @@ public sealed class Host
     /// </summary>
     private void Settle()
     {
-        Loop.RunPending();
+        _loop.RunPending();
         var page = TopPage;
         Arrange(page, new Rect(0, 0, Window.Width, Window.Height));
         foreach (var view in Descendants(page).OfType<SKCanvasView>())
