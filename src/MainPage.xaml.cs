@@ -52,23 +52,20 @@ public partial class MainPage : ContentPage
         }
     }
 
+    /// <summary>
+    /// A failure is left to the settings page, which shows it and stays open.
+    /// </summary>
     private void OnSettingsSaved(GameSettings settings)
     {
-        try
-        {
-            // Clamp before saving, so out-of-range values never reach disk or the engine.
-            settings.Clamp();
-            settings.Save();
-            _soundManager.Enabled = settings.SoundEnabled;
-            _engine.ApplySettings(settings, restartToTitle: true);
-            // A game in progress restarts so the new settings take effect; the menu stays as it
-            // is.
-            if (_engine.Phase != GamePhase.Title)
-                _engine.NewGame();
-        }
-        catch (Exception)
-        {
-        }
+        // Clamp before saving, so out-of-range values never reach disk or the engine.
+        settings.Clamp();
+        settings.Save();
+        _soundManager.Enabled = settings.SoundEnabled;
+        _engine.ApplySettings(settings, restartToTitle: true);
+        // A game in progress restarts so the new settings take effect; the menu stays as it
+        // is.
+        if (_engine.Phase != GamePhase.Title)
+            _engine.NewGame();
     }
 
     protected override void OnAppearing()

@@ -547,9 +547,12 @@ public sealed class MissileCommandEngine
 
         Phase = GamePhase.Playing;
         CitiesDestroyedThisWave = 0;
+        // A battery lost in a wave is rebuilt for the next one, unlike a city.
         foreach (var b in _batteries)
-            if (!b.Destroyed)
-                b.MissilesRemaining = AbmsPerBattery;
+        {
+            b.Destroyed = false;
+            b.MissilesRemaining = AbmsPerBattery;
+        }
 
         // Wave 1 gives 10 ordinary missiles, each wave adds 2.
         _waveMissilesRemaining = 8 + Wave * 2;

@@ -26,7 +26,7 @@ namespace Windows.Media.Playback
 
     public enum MediaPlayerAudioCategory
     {
-        GameChat,
+        GameEffects,
     }
 
     public enum MediaPlaybackState

@@ -136,7 +136,7 @@ public class PlayTests
     }
 
     [Fact]
-    public void WarheadThatLandsDestroysTheCityUnderIt()
+    public void WarheadThatLandsDestroysWhatIsUnderIt()
     {
         var engine = new MissileCommandEngine();
         engine.StartGame();
@@ -147,6 +147,15 @@ public class PlayTests
         Assert.False(city.Alive);
         Assert.Equal(5, engine.Cities.Count(c => c.Alive));
         Assert.Contains(engine.Explosions, e => e.IsNuclear);
+
+        // A battery falls for the rest of its wave and stands again, full, in the next.
+        var battery = engine.Batteries[0];
+        battery.MissilesRemaining = 4;
+        Land(engine, FirstWarhead(engine), battery.Position);
+        Assert.True(battery.Destroyed);
+        RunClearingEnemies(engine, () => engine.Wave == 2 && engine.Phase == GamePhase.Playing);
+        Assert.False(battery.Destroyed);
+        Assert.Equal(engine.AbmsPerBattery, battery.MissilesRemaining);
     }
 
     [Fact]

@@ -52,5 +52,16 @@ public class SoundTests
         Assert.Contains(fallback.Skip(44), b => b != 0);
     }
 
+    [Fact]
+    public void BlastPeaksBendSmoothlyBelowFullScale()
+    {
+        // Normalised to a 0.98 peak, with values over 0.92 bent toward 0.99: the loudest sample
+        // stays above every straight one and short of full scale.
+        var wav = ProceduralSoundGenerator.GenerateWav("explosion");
+        var loudest = Enumerable.Range(0, (wav.Length - 44) / 2)
+            .Max(i => Math.Abs((int)BinaryPrimitives.ReadInt16LittleEndian(wav.AsSpan(44 + i * 2))));
+        Assert.InRange(loudest, 0.93 * short.MaxValue, 0.99 * short.MaxValue);
+    }
+
     private static int Samples(string cue) => (ProceduralSoundGenerator.GenerateWav(cue).Length - 44) / 2;
 }

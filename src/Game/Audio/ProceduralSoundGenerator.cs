@@ -435,11 +435,12 @@ public static class ProceduralSoundGenerator
         for (var i = 0; i < raw.Length; i++)
         {
             var v = raw[i] * scale;
-            // Only values above 0.92 are bent. For example, the 0.98 peak becomes tanh(1.078) *
-            // 0.99 ≈ 0.78.
+            // Only values above 0.92 are bent, onto a knee that meets the straight part there and
+            // never passes 0.99. For example, the 0.98 peak becomes 0.92 + 0.07 * tanh(0.06 / 0.07)
+            // ≈ 0.969.
             if (Math.Abs(v) > 0.92)
             {
-                v = Math.Tanh(v * 1.1) * 0.99;
+                v = Math.Sign(v) * (0.92 + 0.07 * Math.Tanh((Math.Abs(v) - 0.92) / 0.07));
             }
             result[i] = (short)(Math.Clamp(v, -1, 1) * short.MaxValue);
         }

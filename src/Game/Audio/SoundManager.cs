@@ -48,15 +48,23 @@ public sealed class SoundManager : IDisposable
 
         return Task.Run(() =>
         {
-            try
+            // Dispose takes the same lock, so the pools are never cleared while they are built.
+            lock (_gate)
             {
-                InitCore();
-                _initialized = true;
-            }
-            catch
-            {
-                _failed = true;
-                DisposePlayers();
+                if (_disposed)
+                {
+                    return;
+                }
+                try
+                {
+                    InitCore();
+                    _initialized = true;
+                }
+                catch
+                {
+                    _failed = true;
+                    DisposePlayers();
+                }
             }
         });
     }
@@ -96,7 +104,7 @@ public sealed class SoundManager : IDisposable
         {
             var player = new MediaPlayer
             {
-                AudioCategory = MediaPlayerAudioCategory.GameChat,
+                AudioCategory = MediaPlayerAudioCategory.GameEffects,
                 IsLoopingEnabled = false,
                 Volume = 1.0
             };
@@ -228,6 +236,10 @@ public sealed class SoundManager : IDisposable
         }
         // The flag is set first so Play returns at once while the players are being torn down.
         _disposed = true;
-        DisposePlayers();
+        // This waits for an init still running, then frees what it built.
+        lock (_gate)
+        {
+            DisposePlayers();
+        }
     }
 }
