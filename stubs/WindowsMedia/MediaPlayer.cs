@@ -63,13 +63,14 @@ namespace Windows.Media.Playback
         {
             if (Source is null)
                 return;
-            var bytes = Source.Stream.Data.ToArray();
-            var length = ClipLength(bytes) - PlaybackSession.Position;
+            // The clip is read in place; a play happens on the game's tick and needs only the header.
+            var data = Source.Stream.Data;
+            var length = ClipLength(data.GetBuffer().AsSpan(0, (int)data.Length)) - PlaybackSession.Position;
             if (length < TimeSpan.Zero)
                 length = TimeSpan.Zero;
             PlaybackSession.Started = true;
             PlaybackSession.PlayingUntil = DateTime.UtcNow + length;
-            Console.Error.WriteLine($"audio: play {length.TotalSeconds:0.00} s of {Source.ContentType}, {bytes.Length} bytes");
+            Console.Error.WriteLine($"audio: play {length.TotalSeconds:0.00} s of {Source.ContentType}, {data.Length} bytes");
         }
 
         public void Pause() => PlaybackSession.PlayingUntil = DateTime.MinValue;
@@ -77,12 +78,12 @@ namespace Windows.Media.Playback
         public void Dispose() => Source = null;
 
         /// <summary>The data size over the byte rate of a 44-byte PCM WAV header; zero for anything shorter.</summary>
-        private static TimeSpan ClipLength(byte[] wav)
+        private static TimeSpan ClipLength(ReadOnlySpan<byte> wav)
         {
             if (wav.Length < 44)
                 return TimeSpan.Zero;
-            var byteRate = BitConverter.ToUInt32(wav, 28);
-            var dataSize = BitConverter.ToUInt32(wav, 40);
+            var byteRate = BitConverter.ToUInt32(wav[28..]);
+            var dataSize = BitConverter.ToUInt32(wav[40..]);
             return byteRate == 0 ? TimeSpan.Zero : TimeSpan.FromSeconds((double)dataSize / byteRate);
         }
     }
