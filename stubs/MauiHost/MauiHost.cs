@@ -1,4 +1,4 @@
-// Stand-in for the MAUI platform (Windows in the original), which no machine here has: it starts
+// Stand-in for the MAUI platform (Windows, where the app runs), which no machine here has: it starts
 // the app as a platform would, creates its window, lays pages out and feeds them input read as
 // commands, one a line. It does the platform's part and no more; the app's own code does the rest.
 using System.Globalization;
