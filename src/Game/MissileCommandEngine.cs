@@ -24,7 +24,7 @@ public sealed class MissileCommandEngine
     public const float ClassicFieldHeight = 231f;
 
     /// <summary>Ground top (cities and battery tops land here).</summary>
-    public float GroundY { get; private set; } = 200f;
+    public float GroundY { get; private set; } = ClassicGroundY;
 
     /// <summary>Classic ground line Y.</summary>
     private const float ClassicGroundY = 200f;
@@ -198,9 +198,9 @@ public sealed class MissileCommandEngine
         float oldW = FieldWidth, oldH = FieldHeight;
         FieldWidth = newW;
         FieldHeight = newH;
-        // 0.865800865800866 is 200/231, so the ground keeps its classic proportion; e.g. a
-        // 231-high field puts it at 200, a 300-high field at about 259.7.
-        GroundY = FieldHeight * 0.865800865800866f;
+        // The ground keeps its classic 200/231 proportion; e.g. a 231-high field puts it at 200,
+        // a 300-high field at about 259.7.
+        GroundY = FieldHeight * (ClassicGroundY / ClassicFieldHeight);
         CrosshairMinY = CrosshairTopPad;
 
         // Re-layout cities/batteries before remapping entities so their positions are the new
@@ -641,13 +641,12 @@ public sealed class MissileCommandEngine
         var target = PickTarget();
         var start = new Vector2(x, 8f);
         float speed = GetIcbmSpeed();
-        var vel = ComputeVelocity(start, target, speed);
         _enemies.Add(new EnemyMissile
         {
             Position = start,
             Origin = start,
             Target = target,
-            Velocity = vel,
+            Velocity = ComputeVelocity(start, target, speed),
             Kind = EnemyKind.Icbm,
             Speed = speed,
             CanSplit = Wave >= 2 && _rng.NextDouble() < 0.35,
@@ -660,13 +659,12 @@ public sealed class MissileCommandEngine
         var target = PickTarget();
         var start = new Vector2(x, 8f);
         float speed = GetIcbmSpeed() * 1.05f;
-        var vel = ComputeVelocity(start, target, speed);
         _enemies.Add(new EnemyMissile
         {
             Position = start,
             Origin = start,
             Target = target,
-            Velocity = vel,
+            Velocity = ComputeVelocity(start, target, speed),
             Kind = EnemyKind.SmartBomb,
             Speed = speed,
         });
@@ -974,7 +972,7 @@ public sealed class MissileCommandEngine
         _fliers.RemoveAll(e => !e.Active);
     }
 
-    private void CreateExplosion(Vector2 position, float maxRadius = 26f, bool nuclear = false)
+    private void CreateExplosion(Vector2 position, float maxRadius = ExplosionMaxRadius, bool nuclear = false)
     {
         // Keeps the pool at MaxExplosions by recycling the first expired or older than 1.2 s
         // blast, else the oldest.
