@@ -82,8 +82,8 @@ public static class ProceduralSoundGenerator
             var bass1 = Math.Sin(ph1) * (0.55 + 0.45 * (1 - u));
 
             // Second sub-bass layer (32 → 22 Hz) for extra weight and "deeper voice"
-            double f2start = 32.0 - 10.0 * u;
-            ph2 += 2 * Math.PI * f2start / sampleRate;
+            double freq2 = 32.0 - 10.0 * u;
+            ph2 += 2 * Math.PI * freq2 / sampleRate;
             // This layer is tied to the envelope, so it sits at 60% level during the fades.
             var bass2 = Math.Sin(ph2) * 0.45 * (0.6 + 0.4 * env);
 
@@ -274,8 +274,7 @@ public static class ProceduralSoundGenerator
                 pop = (rng.NextDouble() * 2.0 - 1.0) * 0.06 * env;
             }
 
-            double mixed = (body + thump * 0.95 + pop) * env * loudness;
-            raw[i] = mixed;
+            raw[i] = (body + thump * 0.95 + pop) * env * loudness;
         }
 
         // The peak is scaled to 0.98 here. Any earlier gain therefore only affects relative
@@ -350,7 +349,7 @@ public static class ProceduralSoundGenerator
         // or 6174 samples. An empty array gives an infinite share and no stabs, which yields a
         // header-only WAV.
         var perStab = duration / freqsHz.Length;
-        var samples = new System.Collections.Generic.List<short>((int)(sampleRate * duration) + 8);
+        var samples = new List<short>((int)(sampleRate * duration) + 8);
         // The seed depends only on the number of stabs, so cues with the same count reuse the same
         // noise sequence.
         var rng = new Random(freqsHz.Length * 17);

@@ -77,7 +77,7 @@ public sealed class SoundManager : IDisposable
             _wavBytes[name] = wav;
 
             // the two blast sounds get larger pools since several of them can overlap
-            var pool = name == "explosion" || name == "explosion_nuke" ? 6 : 3;
+            var pool = name == "explosion" || name == "explosion_nuke" ? PoolSize : 3;
             var list = new List<MediaPlayer>(pool);
             for (var i = 0; i < pool; i++)
             {
@@ -98,7 +98,7 @@ public sealed class SoundManager : IDisposable
     /// <summary>
     /// Returns null on any failure, so one bad player does not abort init.
     /// </summary>
-    static MediaPlayer CreateWindowsPlayer(byte[] wav)
+    static MediaPlayer? CreateWindowsPlayer(byte[] wav)
     {
         try
         {
@@ -172,17 +172,17 @@ public sealed class SoundManager : IDisposable
             return;
         }
 
-        MediaPlayer best = null;
+        MediaPlayer? best = null;
         foreach (var mp in pool)
         {
             var state = mp.PlaybackSession.PlaybackState;
-            if (state is Windows.Media.Playback.MediaPlaybackState.None or Windows.Media.Playback.MediaPlaybackState.Opening or Windows.Media.Playback.MediaPlaybackState.Paused)
+            if (state is MediaPlaybackState.None or MediaPlaybackState.Opening or MediaPlaybackState.Paused)
             {
                 best = mp;
                 break;
             }
 
-            if (state != Windows.Media.Playback.MediaPlaybackState.Playing)
+            if (state != MediaPlaybackState.Playing)
             {
                 best = mp;
                 break;
