@@ -792,7 +792,7 @@ public sealed class MissileCommandEngine
         // Maps avoidance level 1–10 onto 0.4–1.0; e.g. level 1 gives 0.4, so a detection margin of
         // 4.8 units and push of 32.
         float avoidMul = (4f + (level - 1) * (6f / 9f)) / 10f;
-        float avoidContrail = BaseEnemyContrailLength * avoidMul;
+        float avoidMargin = BaseEnemyContrailLength * avoidMul;
         float avoidStrength = 80f * avoidMul;
 
         foreach (var ex in _explosions.Where(e => e.Active && !e.IsNuclear))
@@ -800,7 +800,7 @@ public sealed class MissileCommandEngine
             float r = ex.CurrentRadius;
             if (r < 2f) continue;
             float d = Vector2.Distance(enemy.Position, ex.Position);
-            if (d < r + avoidContrail)
+            if (d < r + avoidMargin)
             {
                 var away = (enemy.Position - ex.Position).Normalized();
                 avoid += away * avoidStrength;
